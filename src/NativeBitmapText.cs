@@ -9,6 +9,7 @@ namespace OverlayHUD
         string value = "";
         internal string Value
         {
+            get { return value; }
             set
             {
                 // Unchanged text skips the mesh rebuild.

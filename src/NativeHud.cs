@@ -307,7 +307,7 @@ internal sealed class NativeHud : IDisposable {
     /// <summary>
     /// A missing resource throws FileNotFoundException instead of returning empty bytes.
     /// </summary>
-    private static byte[] Read(string name) {
+    internal static byte[] Read(string name) {
         using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(ResourceName(name)))
         using (MemoryStream output = new MemoryStream()) { if (stream == null) throw new FileNotFoundException("Missing native HUD resource " + name); stream.CopyTo(output); return output.ToArray(); }
     }

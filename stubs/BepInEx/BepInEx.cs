@@ -89,19 +89,17 @@ namespace BepInEx.Configuration
         public override Type SettingType => typeof(T);
 
         /// <summary>
-        /// Setting an equal value raises no change.
+        /// Takes a value of SettingType; setting an equal value raises no change.
         /// </summary>
-        public T Value
+        public override object BoxedValue
         {
             get => value;
             set
             {
-                if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
-                this.value = value;
+                if (EqualityComparer<T>.Default.Equals(this.value, (T)value)) return;
+                this.value = (T)value;
                 file.OnSettingChanged(this);
             }
         }
-
-        public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 }

@@ -57,7 +57,10 @@ namespace OverlayHUD
             public bool StrengthImpossible { get; set; }
             public double RespawnAt { get; set; }
             public double RespawnDuration { get; set; }
-            public double CooldownReducedAt { get; set; }
+            /// <summary>
+            /// With no cut reported, a time long past, where the cut's pulse is 0 at any clock time.
+            /// </summary>
+            public double CooldownReducedAt { get; set; } = double.NegativeInfinity;
             public bool PlayerClose { get; set; }
             public bool PlayerVeryClose { get; set; }
         }

@@ -67,6 +67,9 @@ namespace OverlayHUD
                 object value = Config[Section, field.Name].BoxedValue;
                 if (field.FieldType == typeof(HashSet<string>))
                     value = new HashSet<string>(((string)value).Split(',').Select(key => key.Trim()).Where(key => key.Length > 0), StringComparer.Ordinal);
+                // The int options are Columns, HorizontalColumns and UpgradeRows. NativeHud divides by
+                // the column counts, so a value below 1 is read as 1; the entry keeps what was written.
+                else if (value is int count) value = Math.Max(1, count);
                 field.SetValue(options, value);
             }
             return options;

@@ -44,7 +44,21 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value) { activeSelf = value; }
+        public void SetActive(bool value)
+        {
+            bool wasActive = activeInHierarchy;
+            activeSelf = value;
+            if (!wasActive && activeInHierarchy) Activated();
+        }
+
+        /// <summary>
+        /// The enabled Behaviours here and below that become active get the engine's OnEnable.
+        /// </summary>
+        void Activated()
+        {
+            foreach (Component component in components) if (component is Behaviour behaviour && behaviour.enabled) behaviour.Enabled();
+            foreach (Transform child in transform.children) if (child.gameObject.activeSelf) child.gameObject.Activated();
+        }
 
         public T GetComponent<T>()
         {
@@ -104,8 +118,25 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        bool isEnabled = true;
+
+        public bool enabled
+        {
+            get => isEnabled;
+            set
+            {
+                bool wasEnabled = isEnabled;
+                isEnabled = value;
+                if (value && !wasEnabled) Enabled();
+            }
+        }
+
         public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
+
+        /// <summary>
+        /// What the engine's own OnEnable does: a Graphic marks itself dirty.
+        /// </summary>
+        internal virtual void Enabled() { }
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -152,7 +183,6 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => TransformPoint(Vector3.zero);
             set
             {
                 N.Matrix4x4 inverse = N.Matrix4x4.Identity;
@@ -302,7 +332,7 @@ namespace UnityEngine
         {
             foreach (GameObject found in GameObject.All.ToArray())
                 foreach (Component component in found.components)
-                    if (component is UI.Graphic graphic && graphic.dirty && graphic.isActiveAndEnabled) graphic.Rebuild();
+                    if (component is UI.Graphic graphic && graphic.Dirty && graphic.isActiveAndEnabled) graphic.Rebuild();
         }
     }
 

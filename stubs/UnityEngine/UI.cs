@@ -10,13 +10,24 @@ namespace UnityEngine.UI
         /// <summary>
         /// A new graphic is dirty, so the next canvas update builds it.
         /// </summary>
-        internal bool dirty = true;
+        bool dirty = true;
+        Rect builtRect;
+        Color colorValue = Color.white;
 
         /// <summary>
         /// The mesh of the last rebuild, read by the host in place of a renderer.
         /// </summary>
         public VertexHelper mesh { get; } = new VertexHelper();
-        public Color color { get; set; } = Color.white;
+        public Color color
+        {
+            get => colorValue;
+            set
+            {
+                if (colorValue.Equals(value)) return;
+                colorValue = value;
+                SetVerticesDirty();
+            }
+        }
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => (RectTransform)transform;
         public virtual Texture mainTexture => null;
@@ -46,6 +57,14 @@ namespace UnityEngine.UI
 
         public void SetAllDirty() { dirty = true; }
 
+        internal override void Enabled() { SetAllDirty(); }
+
+        /// <summary>
+        /// The engine also marks the vertices dirty as the rect changes (size, anchors, pivot, or
+        /// the parent's rect); the stand-in finds that change by comparing with the last build.
+        /// </summary>
+        internal bool Dirty => dirty || !builtRect.Equals(rectTransform.rect);
+
         /// <summary>
         /// A plain graphic is one quad over its rect.
         /// </summary>
@@ -64,6 +83,7 @@ namespace UnityEngine.UI
         internal void Rebuild()
         {
             dirty = false;
+            builtRect = rectTransform.rect;
             OnPopulateMesh(mesh);
         }
     }
@@ -73,7 +93,6 @@ namespace UnityEngine.UI
     public sealed class RawImage : MaskableGraphic
     {
         public Texture texture { get; set; }
-        public override Texture mainTexture => texture;
     }
 
     public sealed class VertexHelper

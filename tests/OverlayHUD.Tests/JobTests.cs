@@ -52,8 +52,8 @@ namespace OverlayHUD.Tests
             Assert.Equal("x3", Game.Label(cards[0], "CountPill").Value);
             NativeBitmapText light = Game.Label(cards[0], "StrengthPill"), heavy = Game.Label(cards[1], "StrengthPill");
             Assert.Equal("2", light.Value);
-            Assert.True(light.color.g > light.color.r, "green when CanLift");
-            Assert.True(heavy.color.r > heavy.color.g, "red when not");
+            Assert.Equal((Color)new Color32(76, 175, 80, 255), light.color);
+            Assert.Equal((Color)new Color32(255, 68, 68, 255), heavy.color);
             Assert.Equal(68f * .8f, Game.Named("Health", cards[0])[0].GetComponent<RectTransform>().sizeDelta.x, 3);
             Assert.Equal("1:05", Game.Label(cards[1], "CooldownPill").Value);
             State.Monsters[0].Health = 62f;
@@ -118,19 +118,20 @@ namespace OverlayHUD.Tests
             GameObject hud = null, overlay = null;
             try
             {
-                using var game = new Game();
-                game.Play(.1f);
-                Assert.Equal(RenderMode.ScreenSpaceOverlay, Game.Root.GetComponent<Canvas>().renderMode);
-                Assert.Contains("game UI effects unavailable", log.ToString());
                 hud = new GameObject("HUDCanvas", typeof(RectTransform), typeof(Canvas)) { layer = 5 };
                 hud.GetComponent<Canvas>().renderMode = RenderMode.WorldSpace;
                 ((RectTransform)hud.transform).sizeDelta = new Vector2(960f, 540f);
                 hud.AddComponent<HUDCanvas>();
                 overlay = new GameObject("CameraOverlay");
                 Camera camera = overlay.AddComponent<Camera>();
-                camera.targetTexture = new RenderTexture(960, 540, 24);
                 camera.cullingMask = 1 << 5;
                 overlay.AddComponent<CameraOverlay>();
+                using var game = new Game();
+                game.Play(.1f);
+                // The game's camera does not yet render to a texture, so its UI cannot take the HUD.
+                Assert.Equal(RenderMode.ScreenSpaceOverlay, Game.Root.GetComponent<Canvas>().renderMode);
+                Assert.Contains("game UI effects unavailable", log.ToString());
+                camera.targetTexture = new RenderTexture(960, 540, 24);
                 game.Play(.6f);
                 Canvas canvas = Game.Root.GetComponent<Canvas>();
                 Assert.Equal((RenderMode.WorldSpace, 1, 5), (canvas.renderMode, canvas.sortingOrder, Game.Root.gameObject.layer));
@@ -159,6 +160,20 @@ namespace OverlayHUD.Tests
             State.Hidden = true;
             game.Play(.1f);
             Assert.Null(Game.Root);
+        }
+
+        [Fact]
+        public void ColumnCountOfZeroIsReadAsOneColumn()
+        {
+            using var game = new Game();
+            State.Monsters.Add(Gnome());
+            State.Monsters.Add(new NativeHudState.Monster { Id = 2, Name = "Chef", Seen = true, Alive = true, Count = 1 });
+            game.Play(.5f);
+            game.Set("HorizontalColumns", 0);
+            game.Play(1f);
+            List<Transform> cards = Game.Named("Monster");
+            Assert.Equal(Game.Corners(cards[0])[0].x, Game.Corners(cards[1])[0].x, 2);
+            Assert.True(Game.Corners(cards[0])[0].y > Game.Corners(cards[1])[0].y);
         }
 
         [Fact]

@@ -156,9 +156,9 @@ internal sealed class NativeHud : IDisposable {
         if (!root.activeSelf) { root.SetActive(true); nextRefresh = 0f; }
         visibilityGroup.alpha = visibilityAlpha;
         // Refreshes are capped at 10 per second. A change of level start bypasses the cap.
-        if (state.Visible && (now >= nextRefresh || displayedLevelStart != state.StartedAt)) {
+        if (state.Visible && (now >= nextRefresh || !displayedLevelStart.Equals(state.StartedAt))) {
             nextRefresh = now + .1f;
-            if (displayedLevelStart != state.StartedAt) {
+            if (!displayedLevelStart.Equals(state.StartedAt)) {
                 // A new level drops every card, so ids from the previous level never reuse a card
                 // or its animation state.
                 foreach (Tile tile in tiles.Values) UnityEngine.Object.Destroy(tile.Root.gameObject);
@@ -500,7 +500,8 @@ internal sealed class NativeHud : IDisposable {
     private readonly HeaderItem[] headerUpgradeItems = new HeaderItem[UpgradeKeys.Length];
     private RectTransform headerTimerSeparator;
     /// <summary>
-    /// NaN differs from every value, so the first visible Tick always counts as a level change.
+    /// NaN differs from every set start, so the first visible Tick counts as a level change. Equals
+    /// holds NaN equal to NaN, so an unset (NaN) start stays one level rather than a new one each Tick.
     /// </summary>
     private double displayedLevelStart = double.NaN;
     /// <summary>

@@ -63,6 +63,10 @@ namespace OverlayHUD.Tests
             game.Play(.1f);
             Assert.Empty(Game.Named("Monster").Intersect(cards));
             Assert.Equal(2, Game.Named("Monster").Count);
+            // An unset (NaN) start is one level, not a new one each frame, so its cards fade in.
+            State.StartedAt = double.NaN;
+            game.Play(1f);
+            Assert.Equal(1f, Game.Named("Monster")[0].GetComponent<CanvasGroup>().alpha);
         }
 
         [Fact]

@@ -57,7 +57,7 @@ internal static class NativeAlertLayout {
 			n--;
 			// Stepping back past a high surrogate keeps a surrogate pair from being split.
 			if (n > 0 && char.IsHighSurrogate(value[n - 1])) n--;
-			string candidate = value.Substring(0, n).TrimEnd(Array.Empty<char>()) + "...";
+			string candidate = value.Substring(0, n).TrimEnd() + "...";
 			if (measure(candidate) <= width) return candidate;
 		}
 		return "...";

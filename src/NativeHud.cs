@@ -829,7 +829,7 @@ internal sealed class NativeHud : IDisposable {
             // Every icon needs a matching "glow-" resource. Without one, Texture throws.
             tile.Name = name; tile.Icon.texture = Icon(name); tile.Glow.texture = Texture("glow-" + tile.Icon.texture.name);
             // A new card's reveal counts as already finished, since the enter animation covers it.
-            tile.RevealedAt = created ? -10f : (float)now;
+            tile.RevealedAt = created ? -10f : now;
             // Shimmer only appears for seen monsters whose icon fell back to new.png.
             tile.Shimmer.Source = (Texture2D)tile.Icon.texture; tile.Shimmer.SetAllDirty(); tile.Shimmer.enabled = monster.Seen && tile.Icon.texture.name == "new.png";
         }
@@ -837,7 +837,7 @@ internal sealed class NativeHud : IDisposable {
         // between them.
         if (monster.Seen && tile.Seen && monster.Health.HasValue && tile.Health.HasValue && monster.Health.Value < tile.Health.Value) {
             // Rounded up with a minimum of 1: 37.2 to 30 shows "-8 HP".
-            tile.DamagedAt = (float)now; double value = Math.Max(1, Math.Ceiling((double)(tile.Health.Value - monster.Health.Value))); string damage = "-" + value.ToString(CultureInfo.InvariantCulture) + " HP"; tile.Damage.Value = damage;
+            tile.DamagedAt = now; double value = Math.Max(1, Math.Ceiling(tile.Health.Value - monster.Health.Value)); string damage = "-" + value.ToString(CultureInfo.InvariantCulture) + " HP"; tile.Damage.Value = damage;
             float damageWidth = tile.Damage.Measure(damage); tile.Damage.rectTransform.sizeDelta = new Vector2(damageWidth, 18.2f); tile.DamageBacking.sizeDelta = new Vector2(damageWidth + 18f, 27.2f);
         }
         tile.Seen = monster.Seen; tile.Health = monster.Health; tile.GlowColor = TierColor(monster.Tier); tile.Border.color = tile.GlowColor;
@@ -863,7 +863,7 @@ internal sealed class NativeHud : IDisposable {
         if (created) tile.TargetHealthRatio = tile.HealthRatio = targetRatio;
         // Tweens from the currently displayed ratio, so a change in mid-animation continues
         // smoothly.
-        if (tile.TargetHealthRatio != targetRatio) { tile.PreviousHealthRatio = tile.HealthRatio; tile.TargetHealthRatio = targetRatio; tile.HealthChangedAt = (float)now; }
+        if (tile.TargetHealthRatio != targetRatio) { tile.PreviousHealthRatio = tile.HealthRatio; tile.TargetHealthRatio = targetRatio; tile.HealthChangedAt = now; }
         else if (created) tile.PreviousHealthRatio = targetRatio;
         // A cooldown is shown only for a seen, dead monster whose respawn is still ahead.
         tile.HasCooldown = monster.Seen && !monster.Alive && monster.RespawnAt > now;
@@ -886,8 +886,8 @@ internal sealed class NativeHud : IDisposable {
     private void Animate(float now) {
         float dt = Time.unscaledDeltaTime;
         foreach (Tile tile in tiles.Values) {
-            float enter = options.Animations ? NativeHudLayout.Ease(((float)now - tile.EnteredAt) / .36f, .20f, .75f, .25f, 1f) : 1f;
-            float reveal = options.Animations ? Ease(((float)now - tile.RevealedAt) / .72f) : 1f;
+            float enter = options.Animations ? NativeHudLayout.Ease((now - tile.EnteredAt) / .36f, .20f, .75f, .25f, 1f) : 1f;
+            float reveal = options.Animations ? Ease((now - tile.RevealedAt) / .72f) : 1f;
             tile.Group.alpha = enter; tile.Position = Vector2.Lerp(tile.Position, tile.TargetPosition, options.Animations ? 1 - Mathf.Exp(-dt * 18f) : 1f);
             // Entering cards rise 8 units into place.
             tile.Root.anchoredPosition = tile.Position + new Vector2(0f, -8f * (1f - enter));
@@ -897,7 +897,7 @@ internal sealed class NativeHud : IDisposable {
             Color glow = tile.GlowColor; glow.a = reveal; tile.Glow.color = glow; glow.a = 1f-reveal; tile.PreviousGlow.color = glow;
             if (reveal >= 1) tile.PreviousIcon.enabled = tile.PreviousGlow.enabled = false;
             // The shimmer phase cycles every 8 seconds.
-            if (tile.Shimmer.enabled) tile.Shimmer.Phase = options.Animations ? Mathf.Repeat((float)now, 8) / 8f : 0f;
+            if (tile.Shimmer.enabled) tile.Shimmer.Phase = options.Animations ? Mathf.Repeat(now, 8) / 8f : 0f;
             // Badges start .2 s after the reveal and take .38 s. New cards already have them fully
             // shown.
             float badge = options.Animations ? Ease((now - tile.RevealedAt - .20f) / .38f) : 1f;
@@ -939,7 +939,7 @@ internal sealed class NativeHud : IDisposable {
     }
     private void AnimateDamage(Tile tile, float now) {
         // Damage effects run over 1 s and count as finished once DamagedAt is a second old.
-        float age = options.Animations ? Mathf.Clamp01((float)now - tile.DamagedAt) : 1f;
+        float age = options.Animations ? Mathf.Clamp01(now - tile.DamagedAt) : 1f;
         // The flash rises by .1 s, eases to .72 by .48 s, and reaches 0 at 1 s. The pieces join
         // without jumps.
         float flashAlpha = age < .1f ? age / .1f : age < .48f ? Mathf.Lerp(1f, .72f, (age-.1f)/.38f) : .72f * (1f-age)/.52f;
@@ -959,14 +959,14 @@ internal sealed class NativeHud : IDisposable {
         // when re-enabled.
         if (!options.ShowProximityWaves || !options.Animations) { for (int i=0;i<tile.Waves.Length;i++) { tile.Waves[i].color = Color.clear; tile.WaveStarted[i] = -100f; } return; }
         for (int i=0;i<tile.Waves.Length;i++) {
-            float elapsed = (float)now - tile.WaveStarted[i];
+            float elapsed = now - tile.WaveStarted[i];
             float duration = tile.PlayerVeryClose ? 1.15f : 4.8f;
             // A distance change in mid-wave keeps the wave's progress fraction and rescales it to
             // the new duration.
-            if (tile.PlayerClose && elapsed < tile.WaveDuration[i] && duration != tile.WaveDuration[i]) { float progress=elapsed/tile.WaveDuration[i]; tile.WaveDuration[i]=duration; tile.WaveStarted[i]=(float)now-progress*duration; elapsed=progress*duration; }
+            if (tile.PlayerClose && elapsed < tile.WaveDuration[i] && duration != tile.WaveDuration[i]) { float progress=elapsed/tile.WaveDuration[i]; tile.WaveDuration[i]=duration; tile.WaveStarted[i]=now-progress*duration; elapsed=progress*duration; }
             // A finished ring restarts only while a player is close. If the other ring is idle,
             // ring 0 starts half a period in so the two alternate.
-            if (elapsed >= tile.WaveDuration[i] && tile.PlayerClose) { bool other=(float)now-tile.WaveStarted[1-i]>=tile.WaveDuration[1-i]; tile.WaveDuration[i]=duration; tile.WaveStarted[i]=(float)now-(other && i==0 ? duration/2f:0f); elapsed=(float)now-tile.WaveStarted[i]; }
+            if (elapsed >= tile.WaveDuration[i] && tile.PlayerClose) { bool other=now-tile.WaveStarted[1-i]>=tile.WaveDuration[1-i]; tile.WaveDuration[i]=duration; tile.WaveStarted[i]=now-(other && i==0 ? duration/2f:0f); elapsed=now-tile.WaveStarted[i]; }
             float progressWave = Mathf.Clamp01(elapsed/tile.WaveDuration[i]);
             float fade = NativeHudLayout.Ease(progressWave,.18f,.62f,.32f,1f);
             Color color = tile.GlowColor; color.a = .8f*(1f-fade); tile.Waves[i].color = color;

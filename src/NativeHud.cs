@@ -205,11 +205,11 @@ internal sealed class NativeHud : IDisposable {
     }
 
     private void CreateAlerts() {
-        alertPanel = Fill("DestroyedItemAlert", panel, 0f, 0f, 0f, 37f, HeaderColor(225, 70, 70, .17f), 7f).rectTransform;
+        alertPanel = Fill("DestroyedItemAlert", panel, 0f, 0f, 0f, NativeAlertLayout.Height, HeaderColor(225, 70, 70, .17f), NativeAlertLayout.Radius).rectTransform;
         // The mask clips alert text that overflows the panel width.
         alertPanel.gameObject.AddComponent<RectMask2D>();
         alertGroup = alertPanel.gameObject.AddComponent<CanvasGroup>(); alertGroup.blocksRaycasts = false; alertGroup.interactable = false;
-        Image("Burst", alertPanel, 18f, 6f, 26f, 26f).texture = Texture("destruction-emoji.png");
+        Image("Burst", alertPanel, NativeAlertLayout.PaddingX, NativeAlertLayout.PaddingTop, NativeAlertLayout.FontSize, NativeAlertLayout.FontSize).texture = Texture("destruction-emoji.png");
         alertPlayer = CreateAlertText(HeaderColor(255, 154, 154));
         alertAction = CreateAlertText(HeaderColor(247, 251, 255, .72f));
         alertItem = CreateAlertText(HeaderColor(255, 154, 154));
@@ -250,10 +250,10 @@ internal sealed class NativeHud : IDisposable {
         SetAlertText(alertItem, line.Item, line.ItemX, line.ItemWidth);
     }
     private NativeBitmapText CreateAlertText(Color color) {
-        NativeBitmapText text = Text(alertPanel, teko, 26f, 0f, 6f, 0f, 26f); text.color = color; return text;
+        NativeBitmapText text = Text(alertPanel, teko, NativeAlertLayout.FontSize, 0f, NativeAlertLayout.PaddingTop, 0f, NativeAlertLayout.FontSize); text.color = color; return text;
     }
     private static void SetAlertText(NativeBitmapText label, string value, float x, float width) {
-        label.rectTransform.anchoredPosition = new Vector2(x, -6f); label.rectTransform.sizeDelta = new Vector2(width, 26f); label.Value = value;
+        label.rectTransform.anchoredPosition = new Vector2(x, -NativeAlertLayout.PaddingTop); label.rectTransform.sizeDelta = new Vector2(width, NativeAlertLayout.FontSize); label.Value = value;
     }
 
     private Texture2D Icon(string name) {

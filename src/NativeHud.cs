@@ -1169,8 +1169,8 @@ internal sealed class NativeHud : IDisposable {
     private RectTransform alertPanel;
     private CanvasGroup alertGroup;
     private NativeBitmapText alertPlayer, alertAction, alertItem;
-    private const float CardSize = 70f;
-    private const float CardBorder = 3.28125f;
+    private const float CardSize = NativeHudLayout.MonsterSize;
+    private const float CardBorder = NativeHudLayout.BorderWidth;
     /// <summary>
     /// 70 - 2 * 3.28125 = 63.4375.
     /// </summary>

@@ -11,7 +11,7 @@ namespace OverlayHUD
         /// <summary>
         /// Equal to NativeHudLayout.MonsterSize, so the default row pitch is unscaled.
         /// </summary>
-        internal float MonsterSize = 70f;
+        internal float MonsterSize = NativeHudLayout.MonsterSize;
         internal float UpgradeSize = 38f;
         internal int Columns = 4;
         internal int HorizontalColumns = 11;

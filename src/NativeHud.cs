@@ -588,21 +588,21 @@ internal sealed class NativeHud : IDisposable {
         // stable.
         upgradeItems.Sort((left, right) => { int value = right.Count.CompareTo(left.Count); return value == 0 ? left.Order.CompareTo(right.Order) : value; });
         // A setting of 2 rows splits the pills into balanced halves.
-        Vector2 upgradeSize2 = LayoutHeaderItems(headerUpgradePanel, upgradeItems, availableWidth, HeaderUpgradeGap, options.UpgradeRows == 2);
+        Vector2 upgradePanelSize = LayoutHeaderItems(headerUpgradePanel, upgradeItems, availableWidth, HeaderUpgradeGap, options.UpgradeRows == 2);
         bool hasSummary = summaryItems.Count > 0, hasUpgrades = upgradeItems.Count > 0;
         headerSummaryPanel.gameObject.SetActive(hasSummary);
         headerUpgradePanel.gameObject.SetActive(hasUpgrades);
         float width, height;
         if (horizontal) {
             float groupGap = hasSummary && hasUpgrades ? HeaderPillGap : 0f;
-            width = summarySize.x + groupGap + upgradeSize2.x; height = Math.Max(summarySize.y, upgradeSize2.y);
+            width = summarySize.x + groupGap + upgradePanelSize.x; height = Math.Max(summarySize.y, upgradePanelSize.y);
             headerSummaryPanel.anchoredPosition = new Vector2(0f, -(height - summarySize.y) / 2f);
-            headerUpgradePanel.anchoredPosition = new Vector2(summarySize.x + groupGap, -(height - upgradeSize2.y) / 2f);
+            headerUpgradePanel.anchoredPosition = new Vector2(summarySize.x + groupGap, -(height - upgradePanelSize.y) / 2f);
         } else {
             float groupGap = hasSummary && hasUpgrades ? 6f : 0f;
-            width = Math.Max(summarySize.x, upgradeSize2.x); height = summarySize.y + groupGap + upgradeSize2.y;
+            width = Math.Max(summarySize.x, upgradePanelSize.x); height = summarySize.y + groupGap + upgradePanelSize.y;
             headerSummaryPanel.anchoredPosition = new Vector2(HeaderAlignmentOffset(width, summarySize.x), 0f);
-            headerUpgradePanel.anchoredPosition = new Vector2(HeaderAlignmentOffset(width, upgradeSize2.x), -summarySize.y - groupGap);
+            headerUpgradePanel.anchoredPosition = new Vector2(HeaderAlignmentOffset(width, upgradePanelSize.x), -summarySize.y - groupGap);
         }
         // The wider of grid and header, plus 10 units of margin on each side, matching the
         // HeaderPillGap offset below.
@@ -795,9 +795,9 @@ internal sealed class NativeHud : IDisposable {
         tile.Cooldown.raycastTarget = false; tile.Cooldown.color = new Color(0,0,0,.78f);
         tile.Border = Rect("Border", tile.Content, 0f, 0f, CardSize, CardSize).gameObject.AddComponent<NativeOutline>(); tile.Border.raycastTarget = false;
         tile.Flash = Fill("DamageFlash", tile.Content, 0f, 0f, CardSize, CardSize, Color.clear, 11.2f);
-        NativeRoundedPanel trackRect = Fill("HealthTrack", tile.Content, -1f, 73.85f, 72f, HealthHeight, new Color(0f, 0f, 0f, .76f), 999f);
-        tile.HealthGroup = trackRect.gameObject.AddComponent<CanvasGroup>();
-        tile.Bar = Fill("Health", trackRect.transform, 2f, 2f, 68f, HealthHeight - 4f, Color.green, 999f);
+        NativeRoundedPanel healthTrack = Fill("HealthTrack", tile.Content, -1f, 73.85f, 72f, HealthHeight, new Color(0f, 0f, 0f, .76f), 999f);
+        tile.HealthGroup = healthTrack.gameObject.AddComponent<CanvasGroup>();
+        tile.Bar = Fill("Health", healthTrack.transform, 2f, 2f, 68f, HealthHeight - 4f, Color.green, 999f);
         tile.TimerPill = Fill("CooldownPill", tile.Content, 6f, CooldownTop, 58f, 18.7f, new Color(0f,0f,0f,CooldownPillAlpha), 999f);
         tile.LabelBacking = tile.TimerPill.rectTransform;
         tile.CooldownGroup = tile.LabelBacking.gameObject.AddComponent<CanvasGroup>();
@@ -966,7 +966,7 @@ internal sealed class NativeHud : IDisposable {
             if (tile.PlayerClose && elapsed < tile.WaveDuration[i] && duration != tile.WaveDuration[i]) { float progress=elapsed/tile.WaveDuration[i]; tile.WaveDuration[i]=duration; tile.WaveStarted[i]=now-progress*duration; elapsed=progress*duration; }
             // A finished ring restarts only while a player is close. If the other ring is idle,
             // ring 0 starts half a period in so the two alternate.
-            if (elapsed >= tile.WaveDuration[i] && tile.PlayerClose) { bool other=now-tile.WaveStarted[1-i]>=tile.WaveDuration[1-i]; tile.WaveDuration[i]=duration; tile.WaveStarted[i]=now-(other && i==0 ? duration/2f:0f); elapsed=now-tile.WaveStarted[i]; }
+            if (elapsed >= tile.WaveDuration[i] && tile.PlayerClose) { bool otherIdle=now-tile.WaveStarted[1-i]>=tile.WaveDuration[1-i]; tile.WaveDuration[i]=duration; tile.WaveStarted[i]=now-(otherIdle && i==0 ? duration/2f:0f); elapsed=now-tile.WaveStarted[i]; }
             float progressWave = Mathf.Clamp01(elapsed/tile.WaveDuration[i]);
             float fade = NativeHudLayout.Ease(progressWave,.18f,.62f,.32f,1f);
             Color color = tile.GlowColor; color.a = .8f*(1f-fade); tile.Waves[i].color = color;

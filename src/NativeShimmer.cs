@@ -38,14 +38,14 @@ namespace OverlayHUD
             // cycle.
             if (Source == null || phase <= .75f || phase >= 1 || rect.width <= 0 || rect.height <= 0) return;
             // It fades in over 0.75–0.77 and out over 0.96–1.
-            float quad = Mathf.InverseLerp(.75f, .77f, phase) * (1f - Mathf.InverseLerp(.96f, 1f, phase));
+            float fade = Mathf.InverseLerp(.75f, .77f, phase) * (1f - Mathf.InverseLerp(.96f, 1f, phase));
             // The sweep position is eased over 0.75–0.96.
             float sweep = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.75f, .96f, phase));
             float skew = Mathf.Tan(20f * Mathf.Deg2Rad);
             // Start points reach past both sides so the band (±0.3 width plus half the slant) lies
             // fully outside at sweep 0 and 1.
-            float inset = rect.width * .30f + rect.height * skew * .5f;
-            float start = Mathf.Lerp(rect.xMin - inset, rect.xMax + inset, sweep);
+            float overshoot = rect.width * .30f + rect.height * skew * .5f;
+            float start = Mathf.Lerp(rect.xMin - overshoot, rect.xMax + overshoot, sweep);
             // These are the centerline's x at the bottom and top edges.
             float bottom = start - rect.height * skew * .5f, top = start + rect.height * skew * .5f;
             for (int band = 0; band < Stops.Length - 1; band++)
@@ -67,7 +67,7 @@ namespace OverlayHUD
                     // this band's stops.
                     float distance = point.x - start - (point.y - rect.center.y) * skew;
                     var tint = color;
-                    tint.a *= quad * Mathf.Lerp(Alphas[band], Alphas[band + 1], Mathf.InverseLerp(a, b, distance));
+                    tint.a *= fade * Mathf.Lerp(Alphas[band], Alphas[band + 1], Mathf.InverseLerp(a, b, distance));
                     // UVs map the rect onto Source so the shine samples the texture in place.
                     var uv = new Vector2((point.x - rect.xMin) / rect.width, (point.y - rect.yMin) / rect.height);
                     mesh.AddVert(point, tint, uv);

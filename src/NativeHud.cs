@@ -149,8 +149,8 @@ internal sealed class NativeHud : IDisposable {
         if (state.Hidden || !options.Enabled) { HideTooltips(); root.SetActive(false); visibilityAlpha = 0f; nextRefresh = 0f; return; }
         // A MoveTowards step of dt / .28 makes a full fade take 0.28 s.
         visibilityAlpha = options.Animations ? Mathf.MoveTowards(visibilityAlpha, state.Visible ? 1f : 0f, Time.unscaledDeltaTime / .28f) : state.Visible ? 1f : 0f;
-        // While fading out the root stays active, but line 105 skips refreshes, so the content
-        // freezes during the fade.
+        // While fading out the root stays active, but the state.Visible check below skips
+        // refreshes, so the content freezes during the fade.
         if (!state.Visible && visibilityAlpha <= 0f) { HideTooltips(); root.SetActive(false); return; }
         // Reactivating forces an immediate refresh so stale content is not shown.
         if (!root.activeSelf) { root.SetActive(true); nextRefresh = 0f; }
@@ -913,7 +913,7 @@ internal sealed class NativeHud : IDisposable {
             tile.HealthGroup.alpha = tile.HealthAlpha;
             RectTransform healthRect = (RectTransform)tile.HealthGroup.transform;
             healthRect.localScale = new Vector3(1f, Mathf.Lerp(.55f, 1f, tile.HealthAlpha), 1f);
-            // The health bar slides up 4 units as it fades in.
+            // The health bar starts 4 units higher and slides down into place as it fades in.
             healthRect.anchoredPosition = new Vector2(-1f, -73.85f + 4f * (1f - tile.HealthAlpha));
             AnimateCooldown(tile, now, dt); AnimateDamage(tile, now); AnimateWaves(tile, now);
         }
